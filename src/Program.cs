@@ -113,7 +113,7 @@ namespace EvteRen
             pipe.RunAsClient(()=>{sid=WindowsIdentity.GetCurrent().User?.Value ?? "";});
             return sid;
         }
-        private async Task<BrokerResponse> HandleAsync(BrokerRequest request,string sid,CancellationToken token){
+        internal async Task<BrokerResponse> HandleAsync(BrokerRequest request,string sid,CancellationToken token){
             if(request.Version!=1)return BrokerResponse.Error("unsupported_version","不支持的 Broker 协议版本");
             if(request.Action=="ping")return BrokerResponse.Success("Broker 可用",new{version=1});
             if(request.Action is "history_startup"){
