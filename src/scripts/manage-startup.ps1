@@ -36,4 +36,4 @@ try{
             Write-Answer $record
         }
     }
-}catch{[Console]::Error.WriteLine($_.Exception.Message);exit 1}
+}catch{[Console]::Error.Write($_.Exception.Message);exit 1}
