@@ -125,10 +125,10 @@ namespace EvteRen
             var hash=TargetHash(request.Target);
             if(request.Action=="preview_disable"){
                 CleanupTokens();
-                var token2=Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
+                var confirmationToken=Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
                 var expiry=DateTimeOffset.UtcNow.AddMinutes(3);
-                _tokens[token2]=new(sid,hash,expiry);
-                return new BrokerResponse{Ok=true,Code="confirmation_required",Message="仅预览，尚未修改系统",ConfirmationToken=token2,ExpiresAt=expiry.ToString("O"),Data=new{name=request.Target.Name,source=request.Target.Source,impact=Impact(request.Target),dryRun=true}};
+                _tokens[confirmationToken]=new(sid,hash,expiry);
+                return new BrokerResponse{Ok=true,Code="confirmation_required",Message="仅预览，尚未修改系统",ConfirmationToken=confirmationToken,ExpiresAt=expiry.ToString("O"),Data=new{name=request.Target.Name,source=request.Target.Source,impact=Impact(request.Target),dryRun=true}};
             }
             if(request.Action=="disable_startup"){
                 if(string.IsNullOrWhiteSpace(request.ConfirmationToken) || !_tokens.TryRemove(request.ConfirmationToken,out var pending) || pending.ExpiresAt<DateTimeOffset.UtcNow || pending.Sid!=sid || pending.TargetHash!=hash)return BrokerResponse.Error("confirmation_invalid","确认令牌无效、过期或与目标不匹配");
@@ -138,10 +138,10 @@ namespace EvteRen
             if(request.Action=="preview_restore"){
                 if(string.IsNullOrWhiteSpace(request.Target.Id))return BrokerResponse.Error("missing_record","恢复记录无效");
                 CleanupTokens();
-                var token3=Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
+                var confirmationToken=Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
                 var expiry=DateTimeOffset.UtcNow.AddMinutes(3);
-                _tokens[token3]=new(sid,hash,expiry);
-                return new BrokerResponse{Ok=true,Code="confirmation_required",Message="仅预览，尚未恢复启动项",ConfirmationToken=token3,ExpiresAt=expiry.ToString("O"),Data=new{name=request.Target.Name,impact="恢复该系统级开机启动项。",dryRun=true}};
+                _tokens[confirmationToken]=new(sid,hash,expiry);
+                return new BrokerResponse{Ok=true,Code="confirmation_required",Message="仅预览，尚未恢复启动项",ConfirmationToken=confirmationToken,ExpiresAt=expiry.ToString("O"),Data=new{name=request.Target.Name,impact="恢复该系统级开机启动项。",dryRun=true}};
             }
             if(request.Action=="restore_startup"){
                 if(string.IsNullOrWhiteSpace(request.ConfirmationToken) || !_tokens.TryRemove(request.ConfirmationToken,out var pending) || pending.ExpiresAt<DateTimeOffset.UtcNow || pending.Sid!=sid || pending.TargetHash!=hash)return BrokerResponse.Error("confirmation_invalid","确认令牌无效、过期或与恢复记录不匹配");
