@@ -15,7 +15,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
-var builder=Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder(args);
+var builder=Host.CreateApplicationBuilder(args);
 builder.Services.AddWindowsService(options=>options.ServiceName="EvteRen");
 builder.Services.AddSingleton<EvteRen.BrokerConfiguration>();
 builder.Services.AddHostedService<EvteRen.BrokerWorker>();
@@ -26,7 +26,7 @@ namespace EvteRen
     public sealed class BrokerConfiguration{
         public string StateRoot{get;}
         public string OwnerSid{get;}
-        public BrokerConfiguration(Microsoft.Extensions.Hosting.IHostEnvironment environment){
+        public BrokerConfiguration(IHostEnvironment environment){
             StateRoot=Environment.GetEnvironmentVariable("SYNOVEL_BROKER_STATE") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),"SynovelPcManager");
             var settingsPath=Path.Combine(StateRoot,"broker.json");
             if(File.Exists(settingsPath)){
@@ -68,15 +68,15 @@ namespace EvteRen
     }
     public sealed class BrokerSettings{[JsonPropertyName("ownerSid")] public string OwnerSid{get;set;}="";}
 
-    public sealed class BrokerWorker:Microsoft.Extensions.Hosting.BackgroundService
+    public sealed class BrokerWorker:BackgroundService
     {
-        private readonly Microsoft.Extensions.Logging.ILogger<BrokerWorker> _logger;
+        private readonly ILogger<BrokerWorker> _logger;
         private readonly BrokerConfiguration _config;
         public const string PipeName="EvteRen.v1";
         private const int MaxRequest=32*1024;
         private readonly ConcurrentDictionary<string,PendingConfirmation> _tokens=new();
         private readonly JsonSerializerOptions _json=new(){PropertyNameCaseInsensitive=true};
-        public BrokerWorker(Microsoft.Extensions.Logging.ILogger<BrokerWorker> logger,BrokerConfiguration config){_logger=logger;_config=config;}
+        public BrokerWorker(ILogger<BrokerWorker> logger,BrokerConfiguration config){_logger=logger;_config=config;}
         protected override async Task ExecuteAsync(CancellationToken stoppingToken){
             _logger.LogInformation("Broker started. Owner SID configured: {Configured}",!string.IsNullOrWhiteSpace(_config.OwnerSid));
             while(!stoppingToken.IsCancellationRequested){
